@@ -252,7 +252,7 @@ namespace DarkOrbitLauncher
         /// Returns the value after the first "key=" line, matched without regard to case. An empty
         /// value, a missing file or a read error all give the fallback.
         /// </summary>
-        private static string ReadLauncherSetting(string key, string fallback)
+        internal static string ReadLauncherSetting(string key, string fallback)
         {
             try
             {
@@ -312,7 +312,7 @@ namespace DarkOrbitLauncher
         /// Unlike ReadLauncherSetting, an empty "fps=" value returns an empty string. The combo
         /// then matches nothing and falls back to "60".
         /// </summary>
-        private static string ReadFpsSetting()
+        internal static string ReadFpsSetting()
         {
             try
             {
@@ -353,7 +353,7 @@ namespace DarkOrbitLauncher
         /// Creating the directory on every access means callers can write into it directly. A
         /// creation failure is ignored and any later write fails instead.
         /// </summary>
-        private static string LauncherDataDir
+        internal static string LauncherDataDir
         {
             get
             {
@@ -365,7 +365,7 @@ namespace DarkOrbitLauncher
         }
 
         private static string AccountsPath => Path.Combine(LauncherDataDir, "accounts.dat");
-        private static string ClearCacheMarkerPath => Path.Combine(LauncherDataDir, "clear_cache_on_start");
+        internal static string ClearCacheMarkerPath => Path.Combine(LauncherDataDir, "clear_cache_on_start");
 
         /// <summary>
         /// Each line is base64(UTF-8 username), a tab, then base64 of the password protected with
@@ -919,6 +919,7 @@ namespace DarkOrbitLauncher
             // Popup handling is delegated to InPlaceLifeSpanHandler; new-tab requests come back
             // through PopupService.RequestNewTab.
             browser.LifeSpanHandler = new InPlaceLifeSpanHandler();
+            browser.DownloadHandler = new LauncherDownloadHandler();
 
             browser.FrameLoadEnd += (b, args) =>
             {
