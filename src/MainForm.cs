@@ -575,10 +575,11 @@ namespace DarkOrbitLauncher
             }
             catch { }
 
-            // The restart is queued before Close so the replacement process exists even though
-            // OnFormClosing kills this process outright.
+            // The restart is queued before the exit so the replacement process exists even though
+            // OnFormClosing kills this process outright. Application.Exit closes the window as
+            // ApplicationExitCall, so OnFormClosing ends the process even with several tabs open.
             RestartAfterCacheCleanup();
-            Close();
+            Application.Exit();
         }
 
         private static void RestartAfterCacheCleanup()
