@@ -246,6 +246,7 @@ namespace CefSharp.WinForms
                 try
                 {
                     var request = (HttpWebRequest)WebRequest.Create(url);
+                    request.KeepAlive = false;
                     if (ignoreCache) request.Headers[HttpRequestHeader.CacheControl] = "no-cache";
                     using (var response = request.GetResponse())
                     using (var buffer = new MemoryStream())

@@ -80,10 +80,12 @@ namespace Launcher.Tests
             WaitFor(() => tab.Text == "Page /shop");
             Press(form, Keys.Alt | Keys.Left);
             WaitFor(() => tab.Text == "Page /skill-tree");
+            int seen = Requests.Count;
             Press(form, Keys.F5);
-            WaitFor(() => LastRequest == "/skill-tree");
+            WaitFor(() => Requests.Count > seen);
             Press(form, Keys.Control | Keys.F5);
-            WaitFor(() => LastRequest == "/skill-tree no-cache");
+            WaitFor(() => Requests.Count > seen + 1);
+            Assert.Equal(new[] { "/skill-tree", "/skill-tree no-cache" }, Requests.Skip(seen));
         }
 
         [Fact]
@@ -204,7 +206,7 @@ namespace Launcher.Tests
         }
 
         [Fact]
-        public void J9_TimerShowsFpsAndPing()
+        public void J9_TimerShowsFpsAndPingAndDashesWhenNothingAnswers()
         {
             var server = new TcpListener(IPAddress.Loopback, 8080);
             server.Start();
@@ -216,6 +218,9 @@ namespace Launcher.Tests
                 Assert.Equal(Color.FromArgb(120, 230, 120), ping.ForeColor);
                 Assert.Contains("EvaluateScriptAsync: window.__flashFps || 0", Output);
                 Assert.Equal("FPS: --", Label(form, "FPS:").Text);
+                server.Stop();
+                WaitFor(() => ping.Text == "Ping serveur: --");
+                Assert.Equal(Color.Gray, ping.ForeColor);
             }
             finally
             {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -109,11 +110,6 @@ namespace Launcher.Tests
 
         protected string Output => _output.ToString();
 
-        protected string LastRequest
-        {
-            get { lock (Requests) return Requests.LastOrDefault(); }
-        }
-
         protected static void WriteIni(params string[] lines)
         {
             File.WriteAllLines(IniPath, lines);
@@ -154,7 +150,7 @@ namespace Launcher.Tests
             if (failure != null) throw failure;
         }
 
-        protected static void WaitFor(Func<bool> condition)
+        protected static void WaitFor(Func<bool> condition, [CallerLineNumber] int line = 0)
         {
             var watch = Stopwatch.StartNew();
             while (!condition() && watch.ElapsedMilliseconds < 10000)
@@ -162,7 +158,7 @@ namespace Launcher.Tests
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
-            Assert.True(condition(), "timed out");
+            Assert.True(condition(), "timed out waiting at line " + line);
         }
 
         /// <summary>Pumps messages for the given time, as the launcher's timer needs.</summary>

@@ -1,4 +1,3 @@
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -127,16 +126,6 @@ namespace Launcher.Tests
             WriteIni("url=" + Home, "fps=45");
             RunProgram(form => Assert.Equal("60", Combo(form, "30").SelectedItem));
             Assert.Contains("limit-fps=60", Output);
-        }
-
-        [Fact]
-        public void PingShowsDashesWhenNothingAnswers()
-        {
-            var form = Open();
-            var ping = Label(form, "Ping serveur:");
-            Pump(3500);
-            Assert.Equal("Ping serveur: --", ping.Text);
-            Assert.Equal(Color.Gray, ping.ForeColor);
         }
     }
 }
