@@ -118,7 +118,7 @@ namespace Launcher.Tests
             Button(form, "Sauver").PerformClick();
             WaitFor(() => Combo(form).Items.Count == 1);
             Assert.Equal("Pilote", Combo(form).SelectedItem.ToString());
-            var line = File.ReadAllLines(Path.Combine(DataDir, "accounts.dat")).Single();
+            var line = File.ReadAllLines(AccountsPath).Single();
             Assert.StartsWith(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Pilote")) + "\t", line);
             Assert.DoesNotContain("s3cret", line);
 
@@ -130,7 +130,7 @@ namespace Launcher.Tests
             Answer(Reply(DialogResult.Yes));
             Button(form, "Effacer compte").PerformClick();
             WaitFor(() => Combo(form).Items.Count == 0);
-            Assert.Empty(File.ReadAllLines(Path.Combine(DataDir, "accounts.dat")));
+            Assert.Empty(File.ReadAllLines(AccountsPath));
         }
 
         /// <summary>Stands in for the exit that OnFormClosing would make, which would end the tests.</summary>

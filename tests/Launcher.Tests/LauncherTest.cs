@@ -37,6 +37,7 @@ namespace Launcher.Tests
         protected readonly string Home;
         protected readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DarkOrbitReloaded");
         protected string MarkerPath => Path.Combine(DataDir, "clear_cache_on_start");
+        protected string AccountsPath => Path.Combine(DataDir, "accounts.dat");
 
         static LauncherTest()
         {

@@ -67,7 +67,7 @@ namespace Launcher.Tests
             Button(form, "Sauver").PerformClick();
             Pump(300);
             Assert.Empty(Combo(form).Items);
-            Assert.False(File.Exists(Path.Combine(DataDir, "accounts.dat")));
+            Assert.False(File.Exists(AccountsPath));
         }
 
         [Fact]
