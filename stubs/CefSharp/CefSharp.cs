@@ -2,7 +2,9 @@
 // run here. It holds only the members that the launcher calls. It renders nothing and has no
 // script engine: it fetches each address with a plain HTTP GET, reports the page's <title>, keeps
 // the history, hands attachments to the download handler and paints its address and title as text.
-// Scripts and cookie calls are written to standard output, one line each.
+// As the engine does, it raises TitleChanged and FrameLoadEnd on a thread of its own, not the UI's.
+// Scripts and cookie calls are written to standard output, one line each, a script with the page it
+// runs in.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -213,7 +215,7 @@ namespace CefSharp.WinForms
 
         public void ExecuteScriptAsync(string script)
         {
-            Console.WriteLine("ExecuteScriptAsync: " + script);
+            Console.WriteLine("ExecuteScriptAsync: " + script + " (in " + Address + ")");
         }
 
         /// <summary>There is no script engine, so every evaluation fails.</summary>
@@ -234,7 +236,8 @@ namespace CefSharp.WinForms
 
         /// <summary>
         /// GETs url off the UI thread, then on it either hands an attachment to the download
-        /// handler or commits the page: history, address, title, then the main frame's load end.
+        /// handler or commits the page: history, address, title; then, off it again, the title's
+        /// change and the main frame's load end.
         /// </summary>
         private void Fetch(string url, bool ignoreCache, Action commit)
         {
@@ -279,8 +282,11 @@ namespace CefSharp.WinForms
                         Address = url;
                         _title = title;
                         Invalidate();
-                        TitleChanged?.Invoke(this, new TitleChangedEventArgs(title));
-                        FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(new Frame(url)));
+                        Task.Run(() =>
+                        {
+                            TitleChanged?.Invoke(this, new TitleChangedEventArgs(title));
+                            FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(new Frame(url)));
+                        });
                     }));
                 }
                 catch (InvalidOperationException)
