@@ -502,20 +502,20 @@ namespace DarkOrbitLauncher
             {
                 if (args.Frame == null || !args.Frame.IsMain) return;
                 b.FrameLoadEnd -= handler;
-                // FrameLoadEnd fires off the UI thread, and InjectLogin reads CurrentBrowser, so
-                // it is marshalled back with BeginInvoke.
-                try { BeginInvoke(new Action(() => InjectLogin(account))); }
+                // Only a load that ends on home's host, which _pingHost holds, gets the credentials.
+                Uri loaded;
+                if (!Uri.TryCreate(args.Frame.Url, UriKind.Absolute, out loaded) || loaded.Host != _pingHost) return;
+                // FrameLoadEnd fires off the UI thread, so InjectLogin is marshalled back with
+                // BeginInvoke. It fills this browser, whichever tab is selected by then.
+                try { BeginInvoke(new Action(() => InjectLogin(b, account))); }
                 catch { }
             };
             b.FrameLoadEnd += handler;
             b.Load(_homeUrl);
         }
 
-        private void InjectLogin(SavedAccount account)
+        private void InjectLogin(ChromiumWebBrowser b, SavedAccount account)
         {
-            // This uses the tab selected when the load finished, which may differ from the browser
-            // the handler was attached to if the user switched tabs.
-            var b = CurrentBrowser;
             if (b == null || b.IsDisposed) return;
             // The script returns a status string that nothing reads. When the fields are missing
             // it stops without filling anything.

@@ -122,10 +122,15 @@ namespace Launcher.Tests
             Assert.StartsWith(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Pilote")) + "\t", line);
             Assert.DoesNotContain("s3cret", line);
 
+            Button(form, "Hangar").PerformClick();
+            Button(form, "+").PerformClick();
+            WaitFor(() => Tabs(form).TabPages.Cast<TabPage>().Select(t => t.Text).SequenceEqual(new[] { "Page /ships", HomeTab }));
             int loads = Requests.Count;
             Button(form, "Connecter").PerformClick();
+            Tabs(form).SelectedIndex = 0;
             WaitFor(() => Output.Contains("u.value='Pilote';p.value='s3cret';"));
             Assert.Equal("/", Requests.Skip(loads).Single());
+            Assert.Contains("return 'filled';})(); (in " + Home + ")", Output);
 
             Answer(Reply(DialogResult.Yes));
             Button(form, "Effacer compte").PerformClick();
