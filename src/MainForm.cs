@@ -956,14 +956,22 @@ namespace DarkOrbitLauncher
 
             browser.TitleChanged += (b, args) =>
             {
-                if (browser.IsDisposed) return;
-                var tab = browser.Parent as TabPage;
-                if (tab != null && !string.IsNullOrEmpty(args.Title))
+                // TitleChanged fires off the UI thread, so the tab is renamed through BeginInvoke.
+                try
                 {
-                    // Titles are cut to 30 characters; the owner-draw adds an ellipsis if it still
-                    // overflows.
-                    tab.Text = args.Title.Length > 30 ? args.Title.Substring(0, 30) : args.Title;
+                    BeginInvoke(new Action(() =>
+                    {
+                        if (browser.IsDisposed) return;
+                        var tab = browser.Parent as TabPage;
+                        if (tab != null && !string.IsNullOrEmpty(args.Title))
+                        {
+                            // Titles are cut to 30 characters; the owner-draw adds an ellipsis if it
+                            // still overflows.
+                            tab.Text = args.Title.Length > 30 ? args.Title.Substring(0, 30) : args.Title;
+                        }
+                    }));
                 }
+                catch { }
             };
 
             var tabPage = new TabPage(title) { BackColor = Color.FromArgb(40, 40, 40) };

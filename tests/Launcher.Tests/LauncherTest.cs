@@ -49,6 +49,8 @@ namespace Launcher.Tests
 
         protected LauncherTest()
         {
+            // As under .NET's debugger, a control touched off the UI thread throws.
+            Control.CheckForIllegalCrossThreadCalls = true;
             Directory.CreateDirectory(DataDir);
             if (File.Exists(IniPath)) File.Copy(IniPath, _iniBackup, true);
             File.Delete(IniPath);
