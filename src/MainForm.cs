@@ -854,18 +854,21 @@ namespace DarkOrbitLauncher
             var textRect = new Rectangle(bounds.X + 6, bounds.Y + 4, bounds.Width - 28, bounds.Height - 8);
             using (var brush = new SolidBrush(Color.White))
             {
-                var sf = new StringFormat
+                using (var sf = new StringFormat
                 {
                     Alignment = StringAlignment.Near,
                     LineAlignment = StringAlignment.Center,
                     Trimming = StringTrimming.EllipsisCharacter
-                };
-                g.DrawString(tab.Text, Font, brush, textRect, sf);
+                })
+                {
+                    g.DrawString(tab.Text, Font, brush, textRect, sf);
+                }
             }
 
             using (var brush = new SolidBrush(e.Index == _tabControl.SelectedIndex ? Color.FromArgb(200, 200, 200) : Color.Gray))
+            using (var closeFont = new Font("Segoe UI", 12, FontStyle.Bold))
             {
-                g.DrawString("×", new Font("Segoe UI", 12, FontStyle.Bold), brush, bounds.Right - 18, bounds.Y + 5);
+                g.DrawString("×", closeFont, brush, bounds.Right - 18, bounds.Y + 5);
             }
         }
 
