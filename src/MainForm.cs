@@ -931,8 +931,8 @@ namespace DarkOrbitLauncher
                 {
                     try
                     {
-                        var fu = args.Frame.Url ?? "";
-                        if (fu.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+                        var frameUrl = args.Frame.Url ?? "";
+                        if (frameUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase))
                         {
                             // On every main-frame load of an http(s) page, this forces the site's
                             // gfx cookie to match the launcher setting. When they differ, it posts
