@@ -778,24 +778,22 @@ namespace DarkOrbitLauncher
                 ms = await MeasureTcpLatencyAsync("127.0.0.1", _pingPort);
             }
             if (IsDisposed || _pingLabel == null) return;
-            // A copy is captured for the UI-thread lambda.
-            long shown = ms;
             try
             {
                 BeginInvoke(new Action(() =>
                 {
-                    if (shown < 0)
+                    if (ms < 0)
                     {
                         _pingLabel.Text = "Ping serveur: --";
                         _pingLabel.ForeColor = Color.Gray;
                     }
                     else
                     {
-                        _pingLabel.Text = "Ping serveur: " + shown + " ms";
+                        _pingLabel.Text = "Ping serveur: " + ms + " ms";
                         // Colour bands: below 80 ms green, 80–149 ms khaki, 150 ms and above
                         // salmon.
-                        _pingLabel.ForeColor = shown < 80 ? Color.FromArgb(120, 230, 120) :
-                            (shown < 150 ? Color.Khaki : Color.Salmon);
+                        _pingLabel.ForeColor = ms < 80 ? Color.FromArgb(120, 230, 120) :
+                            (ms < 150 ? Color.Khaki : Color.Salmon);
                     }
                 }));
             }
