@@ -135,9 +135,7 @@ namespace DarkOrbitLauncher
             foreach (var nav in _navItems)
             {
                 var btn = new ToolStripButton(nav.Key) { ForeColor = Color.White };
-                string path = nav.Value;
-                string label = nav.Key;
-                btn.Click += (s, e) => NavigateOrOpen(BuildUrl(path), label);
+                btn.Click += (s, e) => NavigateOrOpen(BuildUrl(nav.Value), nav.Key);
                 _toolbar.Items.Add(btn);
             }
 
@@ -554,7 +552,7 @@ namespace DarkOrbitLauncher
             // Empty url and name arguments ask the global cookie manager to delete every cookie.
             // The returned task is not awaited, so deletion may still be running when the restart
             // is queued.
-            try { CefSharp.Cef.GetGlobalCookieManager().DeleteCookiesAsync("", ""); } catch { }
+            try { Cef.GetGlobalCookieManager().DeleteCookiesAsync("", ""); } catch { }
             try
             {
                 var b = CurrentBrowser;
@@ -863,7 +861,7 @@ namespace DarkOrbitLauncher
                 }
             }
 
-            using (var brush = new SolidBrush(e.Index == _tabControl.SelectedIndex ? Color.FromArgb(200, 200, 200) : Color.Gray))
+            using (var brush = new SolidBrush(isSelected ? Color.FromArgb(200, 200, 200) : Color.Gray))
             using (var closeFont = new Font("Segoe UI", 12, FontStyle.Bold))
             {
                 g.DrawString("×", closeFont, brush, bounds.Right - 18, bounds.Y + 5);
