@@ -83,9 +83,7 @@ namespace DarkOrbitLauncher
             // the url names. An invalid url leaves the host null, and pinging is then skipped.
             try
             {
-                var uri = new Uri(url);
-                _pingHost = uri.Host;
-                _pingPort = 8080;
+                _pingHost = new Uri(url).Host;
             }
             catch { _pingHost = null; }
             InitializeToolbar();
